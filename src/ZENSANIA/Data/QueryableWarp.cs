@@ -12,6 +12,12 @@ namespace ZENSANIA.Data
         IStructDbProvider dbProvider;
         bool isDisposed;
         System.Linq.IQueryable<T> queryable;
+
+        public QueryableWarp(IStructDbProvider dbProvider)
+        {
+            this.dbProvider = dbProvider;
+        }
+
         /// <summary>
         /// Closes the connection when a wrapper is collected without being disposed.
         /// </summary>

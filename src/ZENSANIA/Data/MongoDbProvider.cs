@@ -73,7 +73,7 @@ namespace ZENSANIA.Data
             var EPATTERN = new Regex(@"^(.+)://(.+)::(.+)$");
             string type, name;
             // Segments are separated by ';'. Those that do not match the pattern are skipped, and
-            // a later match overwrites DbName.
+            // a later database segment overwrites DbName.
             var connSetting = this.ConnectionString.Split(new char[] { ';' });
             for (int i = 0; i < connSetting.Length; i++)
             {
@@ -84,7 +84,6 @@ namespace ZENSANIA.Data
                     name = match.Groups[2].Value;
                     if (string.Compare(type, "server", true) == 0)
                     {
-                        this.DbName = name;
                         continue;
                     }
                     if (string.Compare(type, "database", true) == 0)

@@ -151,5 +151,16 @@ namespace ZENSANIA.Data.Tests
             GC.WaitForPendingFinalizers();
             Assert.False(provider.IsOpen);
         }
+
+        [Fact]
+        public void ADisposedWrapperDoesNotCloseAgainWhenCollected()
+        {
+            var provider = Provider("q1b", "pen");
+            ListAndAbandonLinq(provider, false);
+            provider.Connect();
+            GC.Collect();
+            GC.WaitForPendingFinalizers();
+            Assert.True(provider.IsOpen);
+        }
     }
 }

@@ -70,6 +70,7 @@ namespace ZENSANIA.Data
                     catch
                     {
                     }
+                    isDisposed = true;
                 }
             }
         }

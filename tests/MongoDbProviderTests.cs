@@ -4,7 +4,6 @@ using System.Runtime.CompilerServices;
 using MongoDB.Driver;
 using MongoDB.Driver.Linq;
 using Xunit;
-using ZENSANIA.Data;
 
 namespace ZENSANIA.Data.Tests
 {

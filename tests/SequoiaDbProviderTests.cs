@@ -134,6 +134,11 @@ namespace ZENSANIA.Data.Tests
                 Assert.Equal(2, query.Count());
             }
             Assert.False(provider.IsOpen);
+            // A connection that is already open is kept, not replaced
+            provider.Connect();
+            Connection open = provider.GetSequoiaDB().Connection;
+            provider.Linq<Order>();
+            Assert.Same(open, provider.GetSequoiaDB().Connection);
         }
 
         [Fact]

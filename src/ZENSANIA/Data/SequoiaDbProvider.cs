@@ -369,7 +369,11 @@ namespace ZENSANIA.Data
 
             try
             {
-                queryableWarp.GetProvider().Connect();
+                // An open connection is kept, since a second Connect would replace it without closing it.
+                if (!IsOpen)
+                {
+                    queryableWarp.GetProvider().Connect();
+                }
                 CollectionSpace cs = GetCollectionSpace(this.CollectionSpace);
                 DBCollection<T> dbCollection = cs.GetCollection<T>();
                 // The query has not run yet. It executes when the caller enumerates it, which

@@ -133,8 +133,7 @@ namespace ZENSANIA.Data
         //获取MongoDB数据库
         public MongoDatabase GetDatabase(string dbName)
         {
-            var server = GetMongo();
-            return server.GetDatabase(dbName);
+            return GetMongo().GetDatabase(dbName);
         }
 
         //获取MongoDB数据库
@@ -169,8 +168,7 @@ namespace ZENSANIA.Data
         {
             // The collection name is the lowercased short type name, so Order maps to "order". For
             // a generic type such as List<int>, Name is "List`1", which gives "list`1".
-            string name = typeof(T).Name.ToLower();
-            return name;
+            return typeof(T).Name.ToLower();
         }
 
         //插入
@@ -260,8 +258,7 @@ namespace ZENSANIA.Data
                 }
                 // The query is materialized inside the using block, because the queryable depends
                 // on the wrapper's lifetime.
-                List<T> ret = query.ToList<T>();
-                return ret;
+                return query.ToList<T>();
             }
         }
 
@@ -272,8 +269,7 @@ namespace ZENSANIA.Data
             using (var db = this.Linq<T>())
             {
                 // When nothing matches, the result is null.
-                T ret = db.Queryable.Where(where).FirstOrDefault();
-                return ret;
+                return db.Queryable.Where(where).FirstOrDefault();
             }
         }
 

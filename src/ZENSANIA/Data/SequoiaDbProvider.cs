@@ -317,8 +317,7 @@ namespace ZENSANIA.Data
                 // Skip and Take count matching documents. For example, skip 20 and take 10 return
                 // matches 21 to 30. ToList runs the query before the finally block can close the
                 // connection.
-                List<T> items = dbCollection.AsQueryable().Where(where).Skip(skip).Take(take).ToList();
-                return items;
+                return dbCollection.AsQueryable().Where(where).Skip(skip).Take(take).ToList();
             }
             finally
             {

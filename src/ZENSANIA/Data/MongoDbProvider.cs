@@ -8,7 +8,7 @@ using MongoDB.Driver.Linq;
 
 namespace ZENSANIA.Data
 {
-    public class MongoDbProvider : ZENSANIA.Data.IStructDbProvider
+    public class MongoDbProvider : IStructDbProvider
     {
         // 私有成员
         private string _connectionString = string.Empty;

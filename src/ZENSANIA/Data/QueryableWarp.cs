@@ -11,7 +11,7 @@ namespace ZENSANIA.Data
         /// </summary>
         IStructDbProvider dbProvider;
         bool isDisposed;
-        System.Linq.IQueryable<T> queryable;
+        IQueryable<T> queryable;
 
         public QueryableWarp(IStructDbProvider dbProvider)
         {
